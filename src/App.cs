@@ -112,7 +112,7 @@ namespace PelleTra {
       list.MouseWheel += (o, e) => { if ((ModifierKeys & Keys.Control) != 0) {
         // Ctrl+wheel changes the size by ±4 within the control's 8–120 range. Handled stops the
         // list from scrolling as well.
-        size.Value = Math.Max(size.Minimum, Math.Min(size.Maximum, size.Value + (e.Delta > 0 ? 4 : -4))); ((HandledMouseEventArgs)e).Handled = true; } };
+        size.Value = Math.Max(size.Minimum, Math.Min(size.Maximum, size.Value + (e.Delta > 0 ? 4 : -4))); if (e is HandledMouseEventArgs h) h.Handled = true; } };
       var menu = new ContextMenuStrip();
       menu.Items.Add("名前をコピー（Ctrl+C）", null, (o, e) => CopyNames());
       menu.Items.Add("★ お気に入りに入れる／外す（F）", null, (o, e) => { foreach (var f0 in SelAll()) ToggleFav(f0); });
@@ -193,7 +193,7 @@ namespace PelleTra {
     public void LoadInstalled() {
       using (var col = new InstalledFontCollection())
         foreach (FontFamily f in col.Families)
-          if (Logic.Listable(f.Name))
+          if (Logic.Listable(f.Name) && !all.Any(x => x.Name == f.Name))   // libgdiplus may list a family more than once
             all.Add(new FontItem { Name = f.Name, Japanese = IsJp(f.Name, null) });
     }
 
@@ -345,7 +345,7 @@ namespace PelleTra {
         // The file goes into both the GDI+ private collection, used for drawing, and GDI as
         // FR_PRIVATE. GetGlyphIndices goes through GDI, so without the second call the
         // missing-glyph count for a tried font would not use that font.
-        try { pfc.AddFontFile(path); AddFontResourceEx(path, FR_PRIVATE, IntPtr.Zero); }
+        try { pfc.AddFontFile(path); if (AddFontResourceEx(path, FR_PRIVATE, IntPtr.Zero) == 0) throw new IOException(path); }
         catch { failed++; continue; }
         foreach (FontFamily fam in pfc.Families) {
           if (seen.Contains(fam.Name) || !Logic.Listable(fam.Name)) continue;
