@@ -371,9 +371,11 @@ namespace PelleTra {
       try {
         string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "Windows", "Fonts");
         Directory.CreateDirectory(dir);
-        // The copy keeps the original file name and never overwrites an existing file. The
-        // registry value then points to whatever file already has that name.
+        // The copy keeps the original file name and never overwrites an existing file. A different
+        // file that already has that name is kept, and the copy gets a number after the name.
         string dest = Path.Combine(dir, Path.GetFileName(f.File));
+        for (int n = 1; File.Exists(dest) && !File.ReadAllBytes(dest).SequenceEqual(File.ReadAllBytes(f.File)); n++)
+          dest = Path.Combine(dir, Path.GetFileNameWithoutExtension(f.File) + "_" + n + Path.GetExtension(f.File));
         if (!File.Exists(dest)) File.Copy(f.File, dest);
         using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\Fonts"))
           k.SetValue(Logic.RegName(f.Name, dest), dest);

@@ -169,11 +169,16 @@ namespace PelleTra.Tests
             {
                 app.TryFonts(new[] { TriedFolder() });
                 var f = app.all.Single(x => x.Tried);
+                // Another font file already has the tried file's name in the user font folder.
+                string other = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "Windows", "Fonts", "ipaexm.ttf");
+                Directory.CreateDirectory(Path.GetDirectoryName(other));
+                File.Copy(InstalledFont, other);
                 string dest = app.Install(f);
                 try
                 {
-                    Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "Windows", "Fonts", "ipaexm.ttf"), dest);
-                    Assert.True(File.Exists(dest));
+                    Assert.Equal(Path.Combine(Path.GetDirectoryName(other), "ipaexm_1.ttf"), dest);
+                    Assert.Equal(File.ReadAllBytes(TriedFont), File.ReadAllBytes(dest));
+                    Assert.Equal(File.ReadAllBytes(InstalledFont), File.ReadAllBytes(other));
                     using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\Fonts"))
                         Assert.Equal(dest, k.GetValue("IPAexMincho (TrueType)"));
                     Assert.False(f.Tried);
@@ -182,6 +187,7 @@ namespace PelleTra.Tests
                 }
                 finally
                 {
+                    File.Delete(other);
                     if (dest != null) File.Delete(dest);
                     using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\Fonts"))
                         k.DeleteValue("IPAexMincho (TrueType)", false);
