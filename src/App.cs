@@ -68,10 +68,10 @@ namespace PelleTra {
 
       string s; int n;
       try { Logic.Load(File.Exists(ConfPath) ? File.ReadAllText(ConfPath) : "", favs, jp, out s, out n); }
-      catch { s = "あいうえお 永 漢字 カタカナ ABCabc 0123 見積書 2026年"; n = 28; }
+      catch { s = Logic.DefaultSample; n = 28; }
       // The saved size is capped at 120 to match the control's Maximum. A larger value would throw
       // when assigned.
-      sample.Text = s; size.Value = Math.Min(120, n);
+      sample.Text = s; size.Value = Math.Min(size.Maximum, n);
 
       var top = new TableLayoutPanel { Dock = DockStyle.Top, Height = 70, ColumnCount = 6, Padding = new Padding(8, 6, 8, 2), BackColor = Paper };
       top.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 48));
