@@ -97,10 +97,10 @@ namespace PelleTra
                   "壊れたファイルで止まらない: " + app.status.Text);
 
             // 韓国語・中国語などの書体が和文に出ないこと
-            foreach (var hangul in new string[] { "Malgun Gothic", "Malgun Gothic Semilight", "Microsoft YaHei", "Microsoft JhengHei", "SimSun", "Segoe UI" })
+            foreach (var name in new string[] { "Malgun Gothic", "Malgun Gothic Semilight", "Microsoft YaHei", "Microsoft JhengHei", "SimSun", "Segoe UI" })
             {
-                var f = app.all.FirstOrDefault(x => x.Name == hangul);
-                if (f != null) check(!f.Japanese, hangul + " は和文に入れない");
+                var f = app.all.FirstOrDefault(x => x.Name == name);
+                if (f != null) check(!f.Japanese, name + " は和文に入れない");
             }
             var noto = app.all.FirstOrDefault(f => f.Name == "Noto Sans JP");
             if (noto != null) check(noto.Japanese, "Noto Sans JP は和文");
